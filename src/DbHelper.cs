@@ -41,6 +41,7 @@ namespace CheckLibrary
                 CloseSqlConn();
 
                 _conn = new SqlConnection(sqlConnString);
+                _connectString = sqlConnString;
                 _conn.Open();
 
                 bool blnBack = false;
@@ -73,6 +74,7 @@ namespace CheckLibrary
                 CloseSqlConn();
 
                 _conn = new SqlConnection(conStr);
+                _connectString = conStr;
                 _conn.Open();
 
                 bool blnBack = false;
@@ -219,6 +221,11 @@ namespace CheckLibrary
 
             if (_conn.State == ConnectionState.Closed || _conn.State == ConnectionState.Broken)
             {
+                if (string.IsNullOrEmpty(_conn.ConnectionString))
+                {
+                    _conn.ConnectionString = _connectString;
+                }
+
                 _conn.Open();
             }
 
@@ -966,6 +973,12 @@ namespace CheckLibrary
             try
             {
                 PrepareCommand(cmd, _conn, null, SQLString, cmdParms);
+
+                if (_conn.State != ConnectionState.Open)
+                {
+                    _conn.Open();
+                }
+
                 SqlDataReader myReader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
                 cmd.Parameters.Clear();
                 return myReader;
@@ -1017,7 +1030,7 @@ namespace CheckLibrary
                         }
                     }
                     PrepareCommand(cmd, (SqlConnection)iTrans.Connection, (SqlTransaction)iTrans, cmdText, cmdParms);
-                    count = cmd.ExecuteNonQuery();
+                    count = count + cmd.ExecuteNonQuery();
                     foreach (SqlParameter q in cmdParms)
                     {
                         if (q.Direction == ParameterDirection.Output)
