@@ -30,7 +30,7 @@ namespace SqlServerStandIn
             _server = server;
             _catalog = catalog;
             _spid = spid;
-            _db = new SqliteConnection("Data Source=" + Path.Combine(server.DataFolder, Path.GetFileName(catalog) + ".db"));
+            _db = new SqliteConnection("Data Source=" + Path.Combine(server.DataFolder, Path.GetFileName(catalog) + ".db") + ";Pooling=False");
             _db.Open();
             _db.CreateFunction("object_name_part", (string name) => name?.Split('.').Last().Trim('[', ']', '"'));
             Control("PRAGMA journal_mode=WAL; " + Views);

@@ -140,17 +140,25 @@ namespace SqlServerStandIn
             int procId = name == null ? UShort() : 0;
             UShort();
             List<RpcParameter> parameters = new List<RpcParameter>();
-            while (_pos < _data.Length)
+            string error = name == null && procId != 10 ? "Only sp_executesql (procedure id 10) is supported." : null;
+            try
             {
-                RpcParameter parameter = new RpcParameter { Name = Unicode(Byte()) };
-                parameter.Output = (Byte() & 0x01) != 0;
-                parameter.Value = ReadValue();
-                parameters.Add(parameter);
+                while (_pos < _data.Length)
+                {
+                    RpcParameter parameter = new RpcParameter { Name = Unicode(Byte()) };
+                    parameter.Output = (Byte() & 0x01) != 0;
+                    parameter.Value = ReadValue();
+                    parameters.Add(parameter);
+                }
+            }
+            catch (NotSupportedException e)
+            {
+                error = e.Message;
             }
 
-            if (name == null && procId != 10)
+            if (error != null)
             {
-                writer.ErrorToken(2812, "Only sp_executesql (procedure id 10) is supported.");
+                writer.ErrorToken(2812, error);
                 writer.DoneToken(TdsWriter.DoneProc, TdsWriter.Error, 0, 0);
                 return;
             }

@@ -22,16 +22,14 @@ namespace SqlServerStandIn
 
         private const int KindNull = 0, KindInt = 1, KindBigInt = 2, KindFloat = 3, KindText = 4, KindBlob = 5;
 
-        private static readonly byte[] _collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        /// <summary>
+        /// The collation that the login announces and text columns carry.
+        /// </summary>
+        public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
         private readonly MemoryStream _buffer = new MemoryStream();
 
         private long _lastDone = -1;
-
-        /// <summary>
-        /// The collation that the login announces and text columns carry.
-        /// </summary>
-        public static byte[] Collation => _collation;
 
         public void Byte(int value)
         {
@@ -239,7 +237,7 @@ namespace SqlServerStandIn
                 default:
                     Byte(0xE7);
                     UShort(0xFFFF);
-                    Bytes(_collation);
+                    Bytes(Collation);
                     break;
             }
         }
