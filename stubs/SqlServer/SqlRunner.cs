@@ -66,8 +66,7 @@ namespace SqlServerStandIn
                     return;
                 }
 
-                string key = _catalog + "." + name.Split('.').Last().Trim('[', ']');
-                if (!_server.Procedures.TryGetValue(key, out CreateProcedureStatement procedure))
+                if (!_server.Procedures.TryGetValue(ProcedureKey(name.Split('.').Last().Trim('[', ']')), out CreateProcedureStatement procedure))
                 {
                     throw new InvalidOperationException("Could not find stored procedure '" + name + "'.");
                 }
@@ -175,7 +174,7 @@ namespace SqlServerStandIn
                         context.Returned = true;
                         break;
                     case IfStatement test:
-                        if (Convert.ToInt64(Query("select case when " + Translate(test.Predicate, out var variables) + " then 1 else 0 end", variables, context).Rows[0][0]) == 1)
+                        if (Convert.ToInt64(Evaluate(test.Predicate, context, "select case when {0} then 1 else 0 end")) == 1)
                         {
                             Execute(new[] { test.ThenStatement }, context);
                         }
@@ -185,7 +184,7 @@ namespace SqlServerStandIn
                         }
                         break;
                     case CreateProcedureStatement create:
-                        _server.Procedures[_catalog + "." + create.ProcedureReference.Name.BaseIdentifier.Value] = create;
+                        _server.Procedures[ProcedureKey(create.ProcedureReference.Name.BaseIdentifier.Value)] = create;
                         context.Writer.DoneToken(context.DoneToken, TdsWriter.More, 0, 0);
                         break;
                     case PredicateSetStatement:
@@ -222,9 +221,14 @@ namespace SqlServerStandIn
             }
         }
 
-        private object Evaluate(ScalarExpression expression, Context context)
+        private object Evaluate(TSqlFragment expression, Context context, string query = "select {0}")
         {
-            return Query("select " + Translate(expression, out var variables), variables, context).Rows[0][0];
+            return Query(string.Format(query, Translate(expression, out var variables)), variables, context).Rows[0][0];
+        }
+
+        private string ProcedureKey(string name)
+        {
+            return _catalog + "." + name;
         }
 
         private string Translate(TSqlFragment fragment, out HashSet<string> variables)
