@@ -16,7 +16,7 @@ namespace CheckLibrary
     {
         private SqlConnection _conn;
 
-        private static string _connectString = "";
+        private string _connectString = "";
 
         /// <summary>
         /// Sets the SQL conn.
@@ -744,6 +744,7 @@ namespace CheckLibrary
             catch (System.Data.SqlClient.SqlException e)
             {
                 CloseSqlConn();
+                throw new Exception(e.Message);
             }
         }
         #endregion

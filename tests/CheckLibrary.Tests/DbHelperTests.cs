@@ -197,6 +197,8 @@ namespace CheckLibrary.Tests
             page = db.GetPagingDataTable("select * from Paging", new ArrayList { "Amount * 10 as Tenfold" }, null, "Id", 0, 1, null, out total);
             Assert.Equal(10m, Convert.ToDecimal(page.Rows[0]["Tenfold"]));
             sums["Amount"] = 0;
+            // a second helper on another database leaves this one's connection string as it was
+            _standIn.Connect("PagingOther");
             DataTable all = db.GetAllDataTable("select * from Paging", new ArrayList { "Customer + '!' as Shout" }, null, "Customer desc", sums, out total);
             Assert.Equal(new[] { "c!", "b!", "a!" }, Column(all, "Shout"));
             Assert.Equal(3, total);
