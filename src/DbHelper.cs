@@ -932,7 +932,7 @@ namespace CheckLibrary
             SqlCommand cmd = new SqlCommand();
             try
             {
-                Int32 receiler = 0;
+                int identity = 0;
                 foreach (DictionaryEntry myDE in SQLStringList)
                 {
                     string cmdText = myDE.Key.ToString();
@@ -941,7 +941,7 @@ namespace CheckLibrary
                     {
                         if (q.Direction == ParameterDirection.InputOutput)
                         {
-                            q.Value = receiler;
+                            q.Value = identity;
                         }
                     }
                     PrepareCommand(cmd, _conn, tx, cmdText, cmdParms);
@@ -950,7 +950,7 @@ namespace CheckLibrary
                     {
                         if (q.Direction == ParameterDirection.Output)
                         {
-                            receiler = Convert.ToInt32(q.Value);
+                            identity = Convert.ToInt32(q.Value);
                         }
                     }
                     cmd.Parameters.Clear();
@@ -1013,7 +1013,7 @@ namespace CheckLibrary
             try
             {
                 int count = 0;
-                int receiler = 0;
+                int identity = 0;
                 string cmdText = string.Empty;
                 SqlCommand cmd = new SqlCommand();
                 cmd.Transaction = iTrans as SqlTransaction;
@@ -1027,7 +1027,7 @@ namespace CheckLibrary
                     {
                         if (q.Direction == ParameterDirection.InputOutput)
                         {
-                            q.Value = receiler;
+                            q.Value = identity;
                         }
                     }
                     PrepareCommand(cmd, (SqlConnection)iTrans.Connection, (SqlTransaction)iTrans, cmdText, cmdParms);
@@ -1036,7 +1036,7 @@ namespace CheckLibrary
                     {
                         if (q.Direction == ParameterDirection.Output)
                         {
-                            receiler = Convert.ToInt32(q.Value);
+                            identity = Convert.ToInt32(q.Value);
                         }
                     }
                     cmd.Parameters.Clear();
