@@ -863,8 +863,7 @@ namespace CheckLibrary
                     if (strsql.Trim().Length > 1)
                     {
                         cmd.CommandText = strsql;
-                        var cmdParms = item;
-                        foreach (SqlParameter q in cmdParms)
+                        foreach (SqlParameter q in item)
                         {
                             cmd.Parameters.Add(q);
                         }
@@ -1092,8 +1091,7 @@ namespace CheckLibrary
                 if (strsql.Trim().Length > 1)
                 {
                     cmd.CommandText = strsql;
-                    var cmdParms = item;
-                    foreach (SqlParameter q in cmdParms)
+                    foreach (SqlParameter q in item)
                     {
                         cmd.Parameters.Add(q);
                     }
